@@ -1,0 +1,11 @@
+namespace DesktopStream.Models;
+
+/// <summary>
+/// How finite media restarts when it reaches the end.
+/// </summary>
+public enum LoopTransitionMode
+{
+    FastRestart,
+    SmoothLoop,
+    UltraSmoothLoop
+}
