@@ -418,7 +418,7 @@ public sealed class DesktopWindow : IDisposable
         }
 
         if (!_suppressRecovery && !session.IsControl
-            && evt.Kind is PlayerEventKind.Error or PlayerEventKind.End
+            && evt.Kind is PlayerEventKind.Error or PlayerEventKind.EndReached
             && _settings is not null)
         {
             ScheduleSecondaryRecovery(session, _settings, evt.Kind == PlayerEventKind.Error ? "error" : "fin de stream");

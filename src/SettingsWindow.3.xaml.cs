@@ -207,7 +207,7 @@ public partial class SettingsWindow : Window
         _working.RotationGroup = RotationGroupBox.Text?.Trim() ?? "";
         // Each index switch depends on the item order in the matching combo box. Any index not
         // listed, including -1, falls to the default branch.
-        _working.RotationMode = RotationModeCombo.SelectedIndex == 1 ? RotationMode.Shuffle : RotationMode.Sequential;
+        _working.RotationMode = RotationModeCombo.SelectedIndex == 1 ? RotationMode.Random : RotationMode.Sequential;
         _working.AudioEnabled = AudioCheck.IsChecked == true;
         _working.Volume = (int)Math.Round(VolumeSlider.Value);
         _working.AmbientAudioEnabled = AmbientAudioEnabledCheck.IsChecked == true;
@@ -217,7 +217,7 @@ public partial class SettingsWindow : Window
         _working.NetworkCachingMs = networkCaching;
         _working.RememberLastStream = RememberLastCheck.IsChecked == true;
         _working.RestoreWindowsWallpaperWhenStopped = RestoreWallpaperCheck.IsChecked == true;
-        _working.FitMode = FitModeCombo.SelectedIndex == 1 ? VideoFitMode.Stretch : VideoFitMode.Fill;
+        _working.FitMode = FitModeCombo.SelectedIndex == 1 ? VideoFitMode.Cover : VideoFitMode.Contain;
         _working.WallpaperOpacityPercent = Math.Clamp((int)Math.Round(WallpaperOpacitySlider.Value), 10, 100);
         _working.ResourceProfile = ResourceProfileCombo.SelectedIndex switch
         {
@@ -230,7 +230,7 @@ public partial class SettingsWindow : Window
         _working.Theme = ThemeCombo.SelectedIndex switch
         {
             1 => AppTheme.LightWarm,
-            2 => AppTheme.SyvaniaLight,
+            2 => AppTheme.PalentinoLight,
             3 => AppTheme.DarkTechnical,
             4 => AppTheme.Graphite,
             5 => AppTheme.LightHighContrast,
@@ -371,7 +371,6 @@ public partial class SettingsWindow : Window
         DetailText.Text = $"{L("Fuente fija configurada")}: {choice.Name}. {L("Pulsa Guardar cambios para conservarla.")}";
     }
 
-    private bool _updatingWallpaperOpacityUi;
     private void WallpaperOpacitySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
         // ValueChanged can fire while the XAML is still loading, before the other named elements

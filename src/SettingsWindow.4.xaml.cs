@@ -18,7 +18,6 @@ using System.Collections.ObjectModel;
 using TextDataFormat = System.Windows.DataFormats;
 
 
-using MessageBox = DesktopStream.Services.DesktopMessageBox;
 
 namespace DesktopStream;
 
@@ -182,14 +181,14 @@ public partial class SettingsWindow : Window
     private void OpenAmbientTab_Click(object sender, RoutedEventArgs e)
     {
         RefreshAmbientSources();
-        NavigateToTab(8, focusMainContent: true);
+        NavigateToTab(8, forceLayout: true);
     }
 
     private void OpenSpainSpectacular_Click(object sender, RoutedEventArgs e)
     {
         SelectAmbientFilter("España · lugares espectaculares");
         RefreshAmbientSources();
-        NavigateToTab(8, focusMainContent: true);
+        NavigateToTab(8, forceLayout: true);
         DetailText.Text = LocalizationService.T(_working.Language, "España espectacular · vídeos 4K/HD y directos públicos reproducibles dentro de Desktop Stream.");
     }
 
@@ -197,7 +196,7 @@ public partial class SettingsWindow : Window
     {
         SelectAmbientFilter("Espacio y estrellas");
         RefreshAmbientSources();
-        NavigateToTab(8, focusMainContent: true);
+        NavigateToTab(8, forceLayout: true);
     }
 
     private void AmbientFilter_Click(object sender, RoutedEventArgs e)
@@ -484,7 +483,7 @@ public partial class SettingsWindow : Window
 
         int index = _working.Streams.FindIndex(x => string.Equals(x.Id, ambient.Id, StringComparison.OrdinalIgnoreCase));
         if (index < 0) return;
-        NavigateToTab(1, focusMainContent: true);
+        NavigateToTab(1, forceLayout: true);
         StreamsGrid.SelectedIndex = index;
         StreamsGrid.ScrollIntoView(_working.Streams[index]);
         SourceAdvancedExpander.IsExpanded = true;

@@ -23,7 +23,7 @@ public sealed class AppSettings
     public RotationMode RotationMode { get; set; } = RotationMode.Sequential;
     public bool FavoritesFirst { get; set; } = false;
     public bool RotationFavoritesOnly { get; set; } = false;
-    public string RotationGroup { get; set; } = "Todos";
+    public string RotationGroup { get; set; } = "";
 
     public bool AudioEnabled { get; set; } = false;
     public int Volume { get; set; } = 35;
@@ -95,7 +95,50 @@ public sealed class AppSettings
     public string DailyScheduleStart { get; set; } = "20:00";
     public string DailyScheduleStop { get; set; } = "00:00";
     public string DailyScheduleStreamId { get; set; } = "";
-    public List<StreamSource> Streams { get; set; } = new();
+    public List<StreamSource> Streams { get; set; } = BuiltInStreams();
+
+    /// <summary>
+    /// The built-in sources, new each call; the migrations and the settings window copy them by
+    /// URL, collection or group, and the stable ids let a button open one by key.
+    /// </summary>
+    private static List<StreamSource> BuiltInStreams() =>
+    [
+        Ambient("aurora-alaska", "Aurora boreal en Alaska · timelapse", "Alaskan_Aurora_Time_Lapse_(SVS15077).webm", "Auroras", "NASA SVS · Wikimedia Commons", 0.5,
+            "Timelapse de auroras de NASA Scientific Visualization Studio. Copia de Wikimedia Commons; crédito: NASA."),
+        Ambient("aurora-space-4k", "Aurora boreal desde el espacio · 4K", "Aurora_Borealis_from_Space_(4K).webm", "Auroras", "NASA · Wikimedia Commons", 0.5,
+            "Auroras vistas desde la Estación Espacial Internacional. Copia de Wikimedia Commons; crédito: NASA."),
+        Ambient("waves-of-the-sea", "Olas del mar", "Waves_of_the_sea_(Video).webm", "Mar y olas", "Wikimedia Commons", 1.0,
+            "Vídeo de Wikimedia Commons; autor y licencia en la página del archivo."),
+        Ambient("ocean-waves", "Olas del océano", "Ocean_waves.webm", "Mar y olas", "Wikimedia Commons", 1.0,
+            "Vídeo de Wikimedia Commons; autor y licencia en la página del archivo."),
+        OpenMovie("tears-of-steel-4k", "Tears of Steel · 4K", "Tears_of_Steel_in_4k_-_Official_Blender_Foundation_release.webm", "Ciencia ficción",
+            "Cortometraje de Blender Foundation. Copia de Wikimedia Commons bajo CC BY 3.0; atribución: Blender Foundation."),
+        OpenMovie("sintel-4k", "Sintel · 4K", "Sintel_movie_4K.webm", "Animación",
+            "Película abierta de Blender Foundation. Copia de Wikimedia Commons bajo CC BY 3.0.")
+    ];
+
+    private static StreamSource Ambient(string key, string name, string file, string category, string provider, double rate, string notes)
+        => Commons(key, name, file, "Ambientes", "Ambientes relajantes", category, provider, "WEBM · vídeo", rate, notes);
+
+    private static StreamSource OpenMovie(string key, string name, string file, string category, string notes)
+        => Commons(key, name, file, "Cine abierto", "Recursos 4K abiertos", category, "Blender Foundation · Wikimedia Commons", "WEBM · 4K · CC BY 3.0", 1.0, notes);
+
+    private static StreamSource Commons(string key, string name, string file, string group, string collection, string category,
+        string provider, string type, double rate, string notes) => new()
+    {
+        Id = "embedded:" + key,
+        Name = name,
+        Url = "https://commons.wikimedia.org/wiki/Special:Redirect/file/" + file,
+        Group = group,
+        Collection = collection,
+        Category = category,
+        Provider = provider,
+        ProviderPageUrl = "https://commons.wikimedia.org/wiki/File:" + file,
+        SourceType = type,
+        Notes = notes,
+        LoopIfFinite = true,
+        PlaybackRate = rate
+    };
 
     /// <summary>
     /// MonitorAssignments and Streams are copied item by item so edits to the copy never change the

@@ -7,7 +7,7 @@ public enum AppTheme
 {
     LightProfessional,
     LightWarm,
-    SyvaniaLight,
+    PalentinoLight,
     DarkTechnical,
     Graphite,
     LightHighContrast,

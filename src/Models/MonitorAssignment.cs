@@ -11,7 +11,8 @@ public enum DisplayLayoutMode
     PrimaryOnly,
     DualMirror,
     DualIndependent,
-    SecondaryOnly
+    SecondaryOnly,
+    Auto
 }
 
 /// <summary>
@@ -22,13 +23,18 @@ public sealed class MonitorAssignment
 {
     public string DeviceName { get; set; } = "";
     public string StreamId { get; set; } = "";
+    /// <summary>
+    /// True plays the global stream on this monitor and leaves StreamId unused.
+    /// </summary>
+    public bool FollowGlobal { get; set; } = true;
 
     public MonitorAssignment Clone()
     {
         return new MonitorAssignment
         {
             DeviceName = DeviceName,
-            StreamId = StreamId
+            StreamId = StreamId,
+            FollowGlobal = FollowGlobal
         };
     }
 }

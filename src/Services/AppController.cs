@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Windows.Threading;
 using DesktopStream.Models;
-using DesktopStream.Views;
 using Microsoft.Win32;
 
 namespace DesktopStream.Services;

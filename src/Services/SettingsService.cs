@@ -256,8 +256,9 @@ public sealed class SettingsService
                 if (stream.NetworkCachingMsOverride <= 0 || stream.NetworkCachingMsOverride < 1500) stream.NetworkCachingMsOverride = 2000;
             }
         }
-        if (!settings.Streams.Any(x => string.Equals(x.Url?.Trim(), "https://test-streams.mux.dev/x36xhzz/x36xhzz.m3u8", StringComparison.OrdinalIgnoreCase)))
-            settings.Streams.Insert(0, new AppSettings().Streams[0].Clone());
+        var first = new AppSettings().Streams[0];
+        if (!settings.Streams.Any(x => string.Equals(x.Url?.Trim(), first.Url, StringComparison.OrdinalIgnoreCase)))
+            settings.Streams.Insert(0, first.Clone());
         // An out-of-range or disabled selection falls back to index 0.
         if (settings.LastStreamIndex < 0 || settings.LastStreamIndex >= settings.Streams.Count || !settings.Streams[settings.LastStreamIndex].Enabled) settings.LastStreamIndex = 0;
         settings.SettingsSchemaVersion = 61;
