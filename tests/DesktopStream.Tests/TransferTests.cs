@@ -68,4 +68,16 @@ public sealed class TransferTests
         Assert.StartsWith(Path.Combine(destination, "ImportedMedia"), restored);
         Assert.Equal(File.ReadAllBytes(TestEnvironment.DataFile("clip.webm")), File.ReadAllBytes(restored));
     }
+
+    [Fact]
+    public void LoggedUrlsHideTheLoginAndSecretQueryValues()
+    {
+        string logged = CredentialService.SanitizeUrlForLog("rtsp://vecino:clave@127.0.0.1:554/live?channel=1&token=abc123&Password=x");
+
+        Assert.DoesNotContain("vecino", logged);
+        Assert.DoesNotContain("clave", logged);
+        Assert.DoesNotContain("abc123", logged);
+        Assert.DoesNotContain("Password=x", logged);
+        Assert.Contains("127.0.0.1:554/live?channel=1", logged);
+    }
 }
