@@ -40,6 +40,9 @@ public sealed class DesktopSurfaceWindow : IDisposable
     private bool _enableAudio;
     private bool _wanted;
     private bool _closed;
+    // Set when the window was found destroyed, and kept until the source is replayed, since the
+    // desktop layer may only come back some ticks later.
+    private bool _replayPending;
     private double _rate = 1;
     private int _opacity = 100;
     private VideoFitMode _fit = VideoFitMode.Contain;
@@ -263,11 +266,11 @@ public sealed class DesktopSurfaceWindow : IDisposable
 
     private void HookEvents(MediaPlayer player)
     {
-        // LibVLC raises these on its own threads. Events of a released player are dropped, except
-        // Stopped, which only arrives after the release started.
+        // LibVLC raises these on its own threads. Events of a released player are dropped: its
+        // late Stopped would mark the next source as stopped.
         void Post(PlayerEvent evt) => _dispatcher.BeginInvoke(() =>
         {
-            if (ReferenceEquals(player, _player) || evt.Kind == PlayerEventKind.Stopped) Raise(evt);
+            if (ReferenceEquals(player, _player)) Raise(evt);
         });
         player.Opening += (_, _) => Post(new PlayerEvent(PlayerEventKind.Opening));
         player.Buffering += (_, e) => Post(new PlayerEvent(PlayerEventKind.Buffering, e.Cache));
@@ -353,10 +356,11 @@ public sealed class DesktopSurfaceWindow : IDisposable
         if (_closed) return false;
         if (force || !IsAttached)
         {
-            bool lost = _hwnd != IntPtr.Zero && !IsAlive;
+            _replayPending |= _hwnd != IntPtr.Zero && !IsAlive;
             if (!Attach(automatic: !force && _layer != IntPtr.Zero)) return false;
-            if (lost && _wanted && _stream is not null && _settings is not null)
+            if (_replayPending && _wanted && _stream is not null && _settings is not null)
             {
+                _replayPending = false;
                 Play(_stream, _settings, _enableAudio);
                 return true;
             }

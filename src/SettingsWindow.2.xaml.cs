@@ -274,6 +274,8 @@ namespace DesktopStream
             // used only when a combo does not exist yet.
             string fixedId = (FixedStreamCombo?.SelectedValue as string) ?? _working.FixedStreamId;
             var scheduleId = (DailyScheduleStreamCombo?.SelectedValue as string) ?? _working.DailyScheduleStreamId;
+            // The monitor rows' combos write null back when their choices are cleared.
+            var monitorIds = MonitorRows.Select(row => row.StreamId).ToList();
             StreamChoices.Clear();
             // The empty Id entry means "follow the global selection" and is always first.
             StreamChoices.Add(new StreamChoice { Id = "", Name = LocalizationService.T(_working.Language, "(usar selección global)") });
@@ -282,6 +284,8 @@ namespace DesktopStream
 
             if (FixedStreamCombo != null) FixedStreamCombo.SelectedValue = fixedId;
             if (DailyScheduleStreamCombo != null) DailyScheduleStreamCombo.SelectedValue = scheduleId;
+            for (int i = 0; i < monitorIds.Count; i++) MonitorRows[i].StreamId = monitorIds[i];
+            MonitorsGrid?.Items.Refresh();
         }
 
         private void RefreshMonitorRows()

@@ -36,8 +36,9 @@ public static class VlcMediaConfigurator
         };
         media.AddOption($":preferred-resolution={preferredHeight}");
 
-        // FastRestart leaves finite media to end, so AppController replays it on EndReached.
-        if (!stream.IsLikelyLiveStream && settings.LoopTransitionMode != LoopTransitionMode.FastRestart)
+        // Only a source marked to loop repeats; FastRestart lets it end, so AppController replays it
+        // on EndReached.
+        if (stream.LoopIfFinite && !stream.IsLikelyLiveStream && settings.LoopTransitionMode != LoopTransitionMode.FastRestart)
         {
             media.AddOption(":input-repeat=65535");
             if (settings.LoopTransitionMode == LoopTransitionMode.UltraSmoothLoop)
