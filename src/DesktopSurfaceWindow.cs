@@ -82,6 +82,8 @@ public sealed class DesktopSurfaceWindow : IDisposable
         // StopFast clears _stream first, so showing the surface here never replays the old source.
         StopFast();
         EnsureWallpaperVisible();
+        // A source started here answers any re-attach that was still waiting to replay.
+        _replayPending = false;
         _stream = stream;
         _settings = settings;
         _enableAudio = enableAudio;
@@ -191,6 +193,8 @@ public sealed class DesktopSurfaceWindow : IDisposable
         if (_opacity >= 100)
         {
             SetWindowLong(_hwnd, GwlExStyle, exStyle & ~WsExLayered);
+            // Windows asks for a full repaint after the layered style is removed.
+            RedrawWindow(_hwnd, IntPtr.Zero, IntPtr.Zero, RdwInvalidate | RdwErase | RdwAllChildren | RdwFrame);
             return true;
         }
         SetWindowLong(_hwnd, GwlExStyle, exStyle | WsExLayered);
@@ -457,6 +461,7 @@ public sealed class DesktopSurfaceWindow : IDisposable
     private const int GwlStyle = -16;
     private const int GwlExStyle = -20;
     private const int WsExLayered = 0x80000;
+    private const uint RdwInvalidate = 0x1, RdwErase = 0x4, RdwAllChildren = 0x80, RdwFrame = 0x400;
 
     [StructLayout(LayoutKind.Sequential)]
     private struct Point32 { public int X; public int Y; }
@@ -504,6 +509,9 @@ public sealed class DesktopSurfaceWindow : IDisposable
 
     [DllImport("user32.dll")]
     private static extern bool SetLayeredWindowAttributes(IntPtr hwnd, uint colorKey, byte alpha, uint flags);
+
+    [DllImport("user32.dll")]
+    private static extern bool RedrawWindow(IntPtr hwnd, IntPtr updateRect, IntPtr updateRegion, uint flags);
 
     [DllImport("user32.dll", EntryPoint = "CreateWindowExW", CharSet = CharSet.Unicode)]
     private static extern IntPtr CreateWindowEx(int exStyle, string className, string? windowName, int style, int x, int y, int width, int height, IntPtr parent, IntPtr menu, IntPtr instance, IntPtr param);

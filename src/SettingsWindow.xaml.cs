@@ -213,6 +213,7 @@ public partial class SettingsWindow : Window
             case "space":
                 NavigateToTab(8, forceLayout: true);
                 SelectAmbientFilter("Espacio y estrellas");
+                RefreshAmbientSources();
                 break;
             case "add-url":
                 NavigateToTab(1, forceLayout: true);

@@ -105,7 +105,7 @@ public sealed class AppSettings
     [
         Ambient("aurora-alaska", "Aurora boreal en Alaska · timelapse", "Alaskan_Aurora_Time_Lapse_(SVS15077).webm", "Auroras", "NASA SVS · Wikimedia Commons", 0.5,
             "Timelapse de auroras de NASA Scientific Visualization Studio. Copia de Wikimedia Commons; crédito: NASA."),
-        Ambient("aurora-space-4k", "Aurora boreal desde el espacio · 4K", "Aurora_Borealis_from_Space_(4K).webm", "Auroras", "NASA · Wikimedia Commons", 0.5,
+        Ambient("aurora-space-4k", "Aurora boreal desde el espacio · 4K", "Aurora_Borealis_from_Space_(4K).webm", "Espacio y estrellas", "NASA · Wikimedia Commons", 0.5,
             "Auroras vistas desde la Estación Espacial Internacional. Copia de Wikimedia Commons; crédito: NASA."),
         Ambient("waves-of-the-sea", "Olas del mar", "Waves_of_the_sea_(Video).webm", "Mar y olas", "Wikimedia Commons", 1.0,
             "Vídeo de Wikimedia Commons; autor y licencia en la página del archivo."),

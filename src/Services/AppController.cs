@@ -224,8 +224,9 @@ public sealed class AppController : IDisposable
             _retryAttempt = 0;
         }
 
-        // Any pending retry or rotation is cancelled, so it cannot switch away from the stream
-        // being opened.
+        // Any pending start, retry or rotation is cancelled, so it cannot switch away from the
+        // stream being opened.
+        _startupTimer.Stop();
         _retryTimer.Stop();
         _retryDueUtc = null;
         _rotationTimer.Stop();
@@ -264,6 +265,14 @@ public sealed class AppController : IDisposable
         if (CurrentStreamIndex < 0)
         {
             PlayFirstEnabled();
+            return;
+        }
+
+        // After a stop every player is released, so there is nothing to resume: the current
+        // stream is opened again, as the mini controller does.
+        if (!HasActivePlayback)
+        {
+            RestartCurrent();
             return;
         }
 
