@@ -277,7 +277,7 @@ public partial class IpCameraWizardWindow : Window
             var result = await StreamProbeService.ProbeAsync(candidate, _settings, 12);
             if (result.Success)
             {
-                var suffix = string.IsNullOrWhiteSpace(result.Resolution) ? result.Message : $"{result.Message} · {result.Resolution}";
+                var suffix = string.IsNullOrWhiteSpace(result.Resolution) ? L(result.Message) : $"{L(result.Message)} · {result.Resolution}";
                 SetTestState(true, suffix);
             }
             else

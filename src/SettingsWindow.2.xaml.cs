@@ -576,6 +576,7 @@ namespace DesktopStream
         {
             // Text changes raised while the XAML loads, before the view is bound, are ignored.
             if (!IsLoaded && _streamsView == null) return;
+            FinishGridTransaction(StreamsGrid);
             _streamsView?.Refresh();
             RefreshStreamsFilterCount();
         }

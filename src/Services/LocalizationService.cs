@@ -169,6 +169,7 @@ public static class LocalizationService
         // subtree is still visited through the logical tree.
         if (obj is ContentControl content && original.Content != null) content.Content = T(language, original.Content);
         if (obj is HeaderedContentControl headered && original.Header != null) headered.Header = T(language, original.Header);
+        if (obj is MenuItem menuItem && original.Header != null) menuItem.Header = T(language, original.Header);
         if (obj is DataGridColumn column && original.Header != null) column.Header = T(language, original.Header);
         if (original.ToolTip != null) ToolTipService.SetToolTip(obj, T(language, original.ToolTip));
         // DataGrid columns and context menus are not in the logical tree, so they are walked
@@ -194,6 +195,7 @@ public static class LocalizationService
         // overwritten.
         if (obj is ContentControl content && content.Content is string contentText) state.Content = contentText;
         if (obj is HeaderedContentControl headered && headered.Header is string headerText) state.Header = headerText;
+        if (obj is MenuItem menuItem && menuItem.Header is string menuHeader) state.Header = menuHeader;
         if (obj is DataGridColumn column && column.Header is string columnHeader) state.Header = columnHeader;
         if (ToolTipService.GetToolTip(obj) is string toolTip) state.ToolTip = toolTip;
         return state;
