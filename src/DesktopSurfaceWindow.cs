@@ -40,7 +40,7 @@ public sealed class DesktopSurfaceWindow : IDisposable
     private bool _enableAudio;
     private bool _wanted;
     private bool _closed;
-    // Set when the window was found destroyed, and kept until the source is replayed, since the
+    // Set when the window was found destroyed, and kept until a source plays again, since the
     // desktop layer may only come back some ticks later.
     private bool _replayPending;
     private double _rate = 1;
@@ -147,15 +147,18 @@ public sealed class DesktopSurfaceWindow : IDisposable
         _media = null;
         if (player is null && media is null) return;
 
-        // LibVLC's stop and release block (up to the network caching), so they run off the UI thread.
-        var releaseTask = Task.Run(() =>
-        {
-            try { player?.Stop(); } catch { }
-            try { player?.Dispose(); } catch { }
-            try { media?.Dispose(); } catch { }
-        });
-        _cleanupTask = Task.WhenAll(_cleanupTask, releaseTask);
+        _cleanupTask = Task.WhenAll(_cleanupTask, ReleaseOffUiThread(player, media));
     }
+
+    /// <summary>
+    /// LibVLC's stop and release block (up to the network caching), so they run off the UI thread.
+    /// </summary>
+    internal static Task ReleaseOffUiThread(MediaPlayer? player, Media? media) => Task.Run(() =>
+    {
+        try { player?.Stop(); } catch { }
+        try { player?.Dispose(); } catch { }
+        try { media?.Dispose(); } catch { }
+    });
 
     public Task GetPendingCleanupTask() => _cleanupTask;
 

@@ -577,12 +577,7 @@ public sealed class DesktopWindow : IDisposable
 
         // Dispose del MediaPlayer de audio en background: libvlc_media_player_release/stop
         // bloquean (hasta ~4 s contra network-caching) y en el hilo UI dejaban la app sin respuesta.
-        var releaseTask = Task.Run(() =>
-        {
-            try { player?.Stop(); } catch { }
-            try { player?.Dispose(); } catch { }
-            try { media?.Dispose(); } catch { }
-        });
+        var releaseTask = DesktopSurfaceWindow.ReleaseOffUiThread(player, media);
 
         // Chains every release task so Dispose can wait on all of them, including ones started by
         // earlier Stop calls that have not finished yet.

@@ -33,8 +33,13 @@ public sealed class TrayService : IDisposable
         var menu = new Forms.ContextMenuStrip();
         menu.Items.AddRange([_settingsItem, new Forms.ToolStripSeparator(), _pauseItem, _nextItem, _stopItem,
             new Forms.ToolStripSeparator(), _startupItem, new Forms.ToolStripSeparator(), _exitItem]);
-        // Texts follow the state and the language, so they are refreshed each time the menu opens.
-        menu.Opening += (_, _) => UpdateMenu();
+        // Texts follow the state and the language, so they are refreshed each time the menu opens;
+        // the registry is read only then, not at every state change.
+        menu.Opening += (_, _) =>
+        {
+            _startupItem.Checked = StartupService.IsEnabled();
+            UpdateMenu();
+        };
 
         _icon = new Forms.NotifyIcon
         {
@@ -44,14 +49,9 @@ public sealed class TrayService : IDisposable
             Visible = true
         };
         _icon.DoubleClick += (_, _) => OpenSettingsRequested?.Invoke();
-        _controller.StateChanged += Controller_StateChanged;
+        // The controller raises StateChanged on the UI thread, which owns the icon.
+        _controller.StateChanged += UpdateMenu;
         UpdateMenu();
-    }
-
-    private void Controller_StateChanged()
-    {
-        // StateChanged may come from a player thread; the icon belongs to the UI thread.
-        System.Windows.Application.Current?.Dispatcher.BeginInvoke(UpdateMenu);
     }
 
     private void UpdateMenu()
@@ -64,7 +64,6 @@ public sealed class TrayService : IDisposable
         _stopItem.Text = LocalizationService.T(language, "Detener");
         _startupItem.Text = LocalizationService.T(language, "Iniciar con Windows");
         _exitItem.Text = LocalizationService.T(language, "Salir");
-        _startupItem.Checked = StartupService.IsEnabled();
         // NotifyIcon.Text is limited to 127 characters.
         string tip = $"Desktop Stream · {_controller.StatusText} · {_controller.CurrentStreamName}";
         _icon.Text = tip.Length > 127 ? tip[..127] : tip;
@@ -90,7 +89,7 @@ public sealed class TrayService : IDisposable
 
     public void Dispose()
     {
-        _controller.StateChanged -= Controller_StateChanged;
+        _controller.StateChanged -= UpdateMenu;
         _icon.Visible = false;
         _icon.ContextMenuStrip?.Dispose();
         _icon.Dispose();
