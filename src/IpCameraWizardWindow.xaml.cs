@@ -179,7 +179,9 @@ public partial class IpCameraWizardWindow : Window
         var pathText = PathBox.Text?.Trim() ?? "";
         if (!pathWasInBase && !string.IsNullOrWhiteSpace(pathText))
         {
-            // Example: "live" becomes "/live".
+            // Example: "live" becomes "/live". A query such as "snapshot.cgi?chn=1" stays a query.
+            var queryIndex = pathText.IndexOf('?');
+            if (queryIndex >= 0) { builder.Query = pathText[(queryIndex + 1)..]; pathText = pathText[..queryIndex]; }
             builder.Path = pathText.StartsWith('/') ? pathText : "/" + pathText;
         }
 

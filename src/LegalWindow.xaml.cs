@@ -46,7 +46,8 @@ public partial class LegalWindow : Window
         // The clipboard is used only when there is text to copy.
         if (!string.IsNullOrWhiteSpace(text))
         {
-            Clipboard.SetText(text);
+            try { Clipboard.SetText(text); }
+            catch (Exception ex) { LoggingService.Error("No se pudo copiar el texto legal", ex); }
         }
     }
 

@@ -148,7 +148,7 @@ public partial class SettingsWindow : Window
         }
         // The value is written back in the same HH:mm form, so the ordinal comparison of start and
         // stop below compares like with like.
-        value = time.ToString("HH:mm");
+        value = time.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
         return true;
     }
 

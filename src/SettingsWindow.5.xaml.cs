@@ -570,8 +570,12 @@ public partial class SettingsWindow : Window
         {
             return;
         }
-        Clipboard.SetText(source.Url);
-        DetailText.Text = L("URL copiada al portapapeles.");
+        try
+        {
+            Clipboard.SetText(source.Url);
+            DetailText.Text = L("URL copiada al portapapeles.");
+        }
+        catch (Exception ex) { LoggingService.Error("No se pudo copiar la URL", ex); }
     }
 
     private void CopyCatalogUrl_Click(object sender, RoutedEventArgs e)
@@ -587,8 +591,12 @@ public partial class SettingsWindow : Window
         {
             return;
         }
-        Clipboard.SetText(text);
-        DetailText.Text = item.ExternalOnly ? L("Página del proveedor copiada al portapapeles.") : L("URL de la webcam copiada al portapapeles.");
+        try
+        {
+            Clipboard.SetText(text);
+            DetailText.Text = item.ExternalOnly ? L("Página del proveedor copiada al portapapeles.") : L("URL de la webcam copiada al portapapeles.");
+        }
+        catch (Exception ex) { LoggingService.Error("No se pudo copiar la URL", ex); }
     }
 
     private void OpenIpCameraWizard_Click(object sender, RoutedEventArgs e)

@@ -49,9 +49,12 @@ public partial class SettingsWindow : Window
     }
     private void CopyAttribution_Click(object sender, RoutedEventArgs e)
     {
-        // Unlike the licence copy, a clipboard failure here is not caught and reaches the caller.
-        Clipboard.SetText(AppInfoService.GetAttribution(_working.Language));
-        DetailText.Text = L("Atribución copiada al portapapeles.");
+        try
+        {
+            Clipboard.SetText(AppInfoService.GetAttribution(_working.Language));
+            DetailText.Text = L("Atribución copiada al portapapeles.");
+        }
+        catch (Exception ex) { LoggingService.Error("No se pudo copiar la atribución", ex); }
     }
     private void Close_Click(object sender, RoutedEventArgs e) => Hide();
     /// <summary>

@@ -31,7 +31,11 @@ public partial class SettingsWindow
         // Opening help hides the advanced filters, so the two panels are not shown at once.
         // Closing help leaves them hidden.
         if (CatalogHelpPanel.Visibility == Visibility.Visible)
-            CatalogAdvancedFiltersPanel.Visibility = Visibility.Collapsed;
+        {
+            _catalogAdvancedVisible = false;
+            UpdateCatalogAdvancedPanel();
+            UpdateCatalogFilterUi();
+        }
     }
 
     private void ToggleCatalogDetailedView_Click(object sender, RoutedEventArgs e)
@@ -602,6 +606,11 @@ public partial class SettingsWindow
         // la rotación en cola, el reproductor ignora cualquier otro grupo edición.
         string group = "CATÁLOGO · " + scopeName;
         StreamSource? first = null;
+
+        // Sources from an earlier play under this name leave the group, so the rotation holds
+        // only the current scope.
+        foreach (StreamSource stale in _working.Streams.Where(x => string.Equals(x.Group, group, StringComparison.OrdinalIgnoreCase)))
+            stale.Group = "Catálogo público";
 
         foreach (PublicCameraEntry entry in entries)
         {

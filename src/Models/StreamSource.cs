@@ -68,9 +68,9 @@ public sealed class StreamSource
     /// </summary>
     [JsonIgnore]
     public bool IsImageSource =>
-        SourceType.Contains("IMAGE", StringComparison.OrdinalIgnoreCase) ||
-        SourceType.Contains("JPEG", StringComparison.OrdinalIgnoreCase) ||
-        SourceType.Contains("SNAPSHOT", StringComparison.OrdinalIgnoreCase) ||
+        (SourceType ?? "").Contains("IMAGE", StringComparison.OrdinalIgnoreCase) ||
+        (SourceType ?? "").Contains("JPEG", StringComparison.OrdinalIgnoreCase) ||
+        (SourceType ?? "").Contains("SNAPSHOT", StringComparison.OrdinalIgnoreCase) ||
         Uri.TryCreate(Url, UriKind.Absolute, out var imageUri) &&
         (imageUri.AbsolutePath.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) ||
          imageUri.AbsolutePath.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase) ||

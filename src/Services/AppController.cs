@@ -326,6 +326,7 @@ public sealed class AppController : IDisposable
     {
         _failedUntil.Clear();
         _retryTimer.Stop();
+        _retryDueUtc = null;
         _retryAttempt = 0;
         _retryForIndex = -1;
         _lastFailure = "";
@@ -965,7 +966,9 @@ public sealed class AppController : IDisposable
             if (!e.IsAvailable)
             {
                 _retryTimer.Stop();
-                if (CurrentStreamIndex >= 0)
+                _retryDueUtc = null;
+                // A stream the user stopped is not armed for a retry.
+                if (CurrentStreamIndex >= 0 && HasActivePlayback)
                 {
                     _retryForIndex = CurrentStreamIndex;
                 }
@@ -1212,6 +1215,7 @@ public sealed class AppController : IDisposable
     private void ResetRecoveryForManualChange()
     {
         _retryTimer.Stop();
+        _retryDueUtc = null;
         _retryAttempt = 0;
         _retryForIndex = -1;
         // Clearing this flag keeps the start timeout from the old stream from firing against the

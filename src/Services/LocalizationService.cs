@@ -215,8 +215,9 @@ public static class LocalizationService
             Cache[language] = values;
             return values;
         }
-        catch
+        catch (Exception ex)
         {
+            LoggingService.Warn($"No se pudo leer la traducción {path}: {ex.Message}");
             var empty = new Dictionary<string, string>(StringComparer.Ordinal);
             Cache[language] = empty;
             return empty;
@@ -273,11 +274,13 @@ public static class LocalizationService
         }
 
         // All three replacements are applied together, so a summary like "Usuario / contraseña ·
-        // Auto · guardada" is translated in one pass.
+        // Auto · guardada" is translated in one pass. The parts are read from the map, not through
+        // T, because T comes back here for a key the map lacks.
+        var map = GetMap(language);
         var authTranslated = source
-            .Replace("Usuario / contraseña · Auto", T(language, "Usuario / contraseña · Auto"), StringComparison.Ordinal)
-            .Replace(" · guardada", " · " + T(language, "guardada"), StringComparison.Ordinal)
-            .Replace(" · sin contraseña", " · " + T(language, "sin contraseña"), StringComparison.Ordinal);
+            .Replace("Usuario / contraseña · Auto", map.GetValueOrDefault("Usuario / contraseña · Auto", "Usuario / contraseña · Auto"), StringComparison.Ordinal)
+            .Replace(" · guardada", " · " + map.GetValueOrDefault("guardada", "guardada"), StringComparison.Ordinal)
+            .Replace(" · sin contraseña", " · " + map.GetValueOrDefault("sin contraseña", "sin contraseña"), StringComparison.Ordinal);
         if (!string.Equals(authTranslated, source, StringComparison.Ordinal)) return authTranslated;
 
         const string wsPrefix = " · actualiza cada ";

@@ -258,7 +258,10 @@ public sealed class SettingsService
         }
         var first = new AppSettings().Streams[0];
         if (!settings.Streams.Any(x => string.Equals(x.Url?.Trim(), first.Url, StringComparison.OrdinalIgnoreCase)))
+        {
             settings.Streams.Insert(0, first.Clone());
+            if (settings.LastStreamIndex >= 0) settings.LastStreamIndex++;
+        }
         // An out-of-range or disabled selection falls back to index 0.
         if (settings.LastStreamIndex < 0 || settings.LastStreamIndex >= settings.Streams.Count || !settings.Streams[settings.LastStreamIndex].Enabled) settings.LastStreamIndex = 0;
         settings.SettingsSchemaVersion = 61;
@@ -296,7 +299,11 @@ public sealed class SettingsService
         {
             if (!settings.Streams.Any(x => string.Equals(x.Url?.Trim(), url, StringComparison.OrdinalIgnoreCase)) &&
                 defaults.FirstOrDefault(x => string.Equals(x.Url?.Trim(), url, StringComparison.OrdinalIgnoreCase)) is { } candidate)
+            {
                 settings.Streams.Insert(0, candidate.Clone());
+                // The saved selection moves with the entry it points to.
+                if (settings.LastStreamIndex >= 0) settings.LastStreamIndex++;
+            }
         }
         settings.SettingsSchemaVersion = 90;
     }
@@ -403,7 +410,7 @@ public sealed class SettingsService
         // Exactly HH:mm is accepted, in the invariant culture. An unparsable or null value such as
         // "25:00" returns the fallback, and a valid value is rewritten in the same form.
         if (TimeOnly.TryParseExact(value?.Trim(), "HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var parsed))
-            return parsed.ToString("HH:mm");
+            return parsed.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
         return fallback;
     }
     private static void MigrateTo180(AppSettings settings) => settings.SettingsSchemaVersion = 180;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using DesktopStream.Models;
 using DesktopStream.Services;
 
@@ -37,11 +38,18 @@ public sealed class SettingsTests
         settings.DisplayLayoutMode = DisplayLayoutMode.MirrorAll;
         settings.Streams.Add(new StreamSource { Name = "Cámara del jardín", Url = "rtsp://127.0.0.1/garden" });
         settings.LastStreamIndex = settings.Streams.Count - 1;
-        _service.Save(settings);
+        settings.DailyScheduleStart = "21:30";
+        // A culture whose time separator is a dot, as in Finnish.
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        var dotted = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        dotted.DateTimeFormat.TimeSeparator = ".";
+        CultureInfo.CurrentCulture = dotted;
+        try { _service.Save(settings); } finally { CultureInfo.CurrentCulture = culture; }
 
         AppSettings loaded = new SettingsService().Load();
 
         Assert.Equal(70, loaded.Volume);
+        Assert.Equal("21:30", loaded.DailyScheduleStart);
         Assert.Equal(DisplayLayoutMode.MirrorAll, loaded.DisplayLayoutMode);
         Assert.Equal("rtsp://127.0.0.1/garden", loaded.Streams[loaded.LastStreamIndex].Url);
         Assert.Equal(settings.Streams.Select(s => s.Id), loaded.Streams.Select(s => s.Id));
