@@ -38,8 +38,7 @@ public partial class App : Application
         DispatcherUnhandledException += App_DispatcherUnhandledException;
         TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
 
-        bool createdNew;
-        _singleInstance = new Mutex(true, @"Local\DesktopStream.SingleInstance", out createdNew);
+        _singleInstance = new Mutex(true, @"Local\DesktopStream.SingleInstance", out bool createdNew);
 
         if (!createdNew)
         {
@@ -49,9 +48,9 @@ public partial class App : Application
 
             if (!commandSent)
             {
-                var culture = LocalizationService.FromCulture(CultureInfo.CurrentUICulture);
+                var language = LocalizationService.FromCulture(CultureInfo.CurrentUICulture);
                 MessageBox.Show(
-                    LocalizationService.T(culture, "Desktop Stream ya está ejecutándose."),
+                    LocalizationService.T(language, "Desktop Stream ya está ejecutándose."),
                     "Desktop Stream",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);

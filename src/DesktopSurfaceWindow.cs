@@ -38,7 +38,7 @@ public sealed class DesktopSurfaceWindow : IDisposable
     private StreamSource? _stream;
     private AppSettings? _settings;
     private bool _enableAudio;
-    private bool _wanted;
+    private bool _visibilityWanted;
     private bool _closed;
     // Set when the window was found destroyed, and kept until a source plays again, since the
     // desktop layer may only come back some ticks later.
@@ -214,13 +214,13 @@ public sealed class DesktopSurfaceWindow : IDisposable
 
     public void HideWallpaper()
     {
-        _wanted = false;
+        _visibilityWanted = false;
         if (IsAlive) _window?.Hide();
     }
 
     public bool EnsureWallpaperVisible()
     {
-        _wanted = true;
+        _visibilityWanted = true;
         return Reattach(force: false);
     }
 
@@ -365,14 +365,14 @@ public sealed class DesktopSurfaceWindow : IDisposable
         {
             _replayPending |= _hwnd != IntPtr.Zero && !IsAlive;
             if (!Attach(automatic: !force && _layer != IntPtr.Zero)) return false;
-            if (_replayPending && _wanted && _stream is not null && _settings is not null)
+            if (_replayPending && _visibilityWanted && _stream is not null && _settings is not null)
             {
                 _replayPending = false;
                 Play(_stream, _settings, _enableAudio);
                 return true;
             }
         }
-        if (_wanted && _window is { IsVisible: false })
+        if (_visibilityWanted && _window is { IsVisible: false })
         {
             _window.Show();
             Place();

@@ -169,10 +169,10 @@ public sealed class DesktopWindow : IDisposable
             return;
         _settings = settings;
 
-        var newTopo = MonitorTopologyService.GetTopologySignature();
+        var topology = MonitorTopologyService.GetTopologySignature();
         // Same monitor set and at least one session: only bounds are updated and the MediaPlayers
         // keep running, so a resolution change does not blank the wallpaper.
-        if (newTopo == _topologySignature && _sessions.Count > 0)
+        if (topology == _topologySignature && _sessions.Count > 0)
         {
             // Solo bounds: las surfaces se mueven sin tocar MediaPlayer
             foreach (var session in _sessions)
@@ -272,15 +272,15 @@ public sealed class DesktopWindow : IDisposable
             var controlKey = independent
                 ? selected.Where(m =>
                 {
-                    var a = settings.MonitorAssignments.FirstOrDefault(a =>
+                    var assignment = settings.MonitorAssignments.FirstOrDefault(a =>
                         string.Equals(a.DeviceName, m.DeviceName, StringComparison.OrdinalIgnoreCase));
-                    return a is null || a.FollowGlobal;
+                    return assignment is null || assignment.FollowGlobal;
                 }).FirstOrDefault(m => m.Primary)?.DeviceName
                     ?? selected.Where(m =>
                     {
-                        var a = settings.MonitorAssignments.FirstOrDefault(a =>
+                        var assignment = settings.MonitorAssignments.FirstOrDefault(a =>
                             string.Equals(a.DeviceName, m.DeviceName, StringComparison.OrdinalIgnoreCase));
-                        return a is null || a.FollowGlobal;
+                        return assignment is null || assignment.FollowGlobal;
                     }).FirstOrDefault()?.DeviceName
                     ?? selected.FirstOrDefault(m => m.Primary)?.DeviceName
                     ?? selected.FirstOrDefault()?.DeviceName
@@ -385,7 +385,7 @@ public sealed class DesktopWindow : IDisposable
             if (!session.IsControl)
                 ScheduleSecondaryRecovery(session, settings, "fallo inmediato");
             else
-                PlayerEventReceived?.Invoke(new PlayerEvent(PlayerEventKind.Error, 0f, 0L, 0u, 0u));
+                PlayerEventReceived?.Invoke(new PlayerEvent(PlayerEventKind.Error));
         }
     }
 

@@ -148,16 +148,16 @@ public partial class IpCameraWizardWindow : Window
         }
 
         var protocol = SelectedProtocol();
-        var host = raw.Trim().Trim('/');
-        if (!Uri.TryCreate($"{protocol}://{host}", UriKind.Absolute, out var parsed))
+        var hostAndPath = raw.Trim().Trim('/');
+        if (!Uri.TryCreate($"{protocol}://{hostAndPath}", UriKind.Absolute, out var parsed))
         {
             throw new InvalidOperationException(L("La IP o nombre de host no es válido."));
         }
 
         var builder = new UriBuilder(parsed);
-        var slashIndex = host.IndexOf('/');
-        var authority = slashIndex >= 0 ? host[..slashIndex] : host;
-        var pathWasInBase = slashIndex >= 0 && slashIndex < host.Length - 1;
+        var slashIndex = hostAndPath.IndexOf('/');
+        var authority = slashIndex >= 0 ? hostAndPath[..slashIndex] : hostAndPath;
+        var pathWasInBase = slashIndex >= 0 && slashIndex < hostAndPath.Length - 1;
         // Bracketed IPv6 has a port only after "]:". Otherwise exactly one colon means host:port.
         // Example: "cam.local:8554" keeps 8554 and ignores the port box.
         var authorityHasPort = authority.StartsWith("[", StringComparison.Ordinal)

@@ -15,7 +15,6 @@ using DesktopStream.Models;
 using DesktopStream.Services;
 using System.Windows.Threading;
 using System.Collections.ObjectModel;
-using TextDataFormat = System.Windows.DataFormats;
 
 
 
@@ -409,10 +408,10 @@ public partial class SettingsWindow : Window
         }
 
         string favorite = ambient.Favorite ? "★ · " : "";
-        string isFile = ambient.Url.StartsWith("file:", StringComparison.OrdinalIgnoreCase)
+        string sourceLabel = ambient.Url.StartsWith("file:", StringComparison.OrdinalIgnoreCase)
             ? LocalizationService.T(_working.Language, "archivo local")
             : ambient.SourceType;
-        AmbientSelectionSummaryText.Text = $"{favorite}{ambient.Name} · {ambient.Category} · {isFile} · {ambient.PlaybackRate:0.##}×";
+        AmbientSelectionSummaryText.Text = $"{favorite}{ambient.Name} · {ambient.Category} · {sourceLabel} · {ambient.PlaybackRate:0.##}×";
     }
 
     private void AmbientGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -478,8 +477,7 @@ public partial class SettingsWindow : Window
 
     private void EditAmbientSelected_Click(object sender, RoutedEventArgs e)
     {
-        object pickedItem = AmbientGrid.SelectedItem;
-        if (pickedItem is not StreamSource ambient) return;
+        if (AmbientGrid.SelectedItem is not StreamSource ambient) return;
 
         int index = _working.Streams.FindIndex(x => string.Equals(x.Id, ambient.Id, StringComparison.OrdinalIgnoreCase));
         if (index < 0) return;
@@ -491,8 +489,7 @@ public partial class SettingsWindow : Window
 
     private void DeleteAmbientSelected_Click(object sender, RoutedEventArgs e)
     {
-        object pickedItem = AmbientGrid.SelectedItem;
-        if (pickedItem is not StreamSource ambient) return;
+        if (AmbientGrid.SelectedItem is not StreamSource ambient) return;
 
         int index = _working.Streams.FindIndex(x => string.Equals(x.Id, ambient.Id, StringComparison.OrdinalIgnoreCase));
         if (index < 0) return;

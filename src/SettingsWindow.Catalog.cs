@@ -196,9 +196,7 @@ public partial class SettingsWindow
             return;
         }
 
-        object? selectedItem = StreamsGrid.SelectedItem;
-
-        if (selectedItem is not StreamSource stream)
+        if (StreamsGrid.SelectedItem is not StreamSource stream)
         {
             MessageBox.Show(
                 L("Selecciona primero un stream."),

@@ -16,7 +16,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using DesktopStream.Models;
 using DesktopStream.Services;
-using PointNative = System.Drawing.Point;
 using Screen = System.Windows.Forms.Screen;
 
 namespace DesktopStream

@@ -30,7 +30,7 @@ public partial class SettingsWindow : Window
             // Enter picks the first row of the filtered view, so the search box works like a quick
             // jump. Nothing happens when the filter matches no rows, but the key is still marked
             // handled.
-            var first = _streamsView?.Cast<object>().OfType<StreamSource>().FirstOrDefault();
+            var first = _streamsView?.OfType<StreamSource>().FirstOrDefault();
             if (first != null)
             {
                 StreamsGrid.SelectedItem = first;
@@ -425,7 +425,7 @@ public partial class SettingsWindow : Window
             : _controller.DetailText;
         ConnectionRetryText.Text = _controller.RetryCountdownSummary;
         // A status not listed here, including one whose key text changes, shows the muted colour.
-        var semantic = _controller.StatusSource switch
+        var brushKey = _controller.StatusSource switch
         {
             "Vídeo LIVE" or "Foto LIVE" => "SuccessBrush",
             "Error" or "Sin red" => "DangerBrush",
@@ -433,7 +433,7 @@ public partial class SettingsWindow : Window
             _ => "MutedBrush"
         };
         // If the brush resource is missing, the dot keeps its previous colour.
-        if (TryFindResource(semantic) is System.Windows.Media.Brush brush)
+        if (TryFindResource(brushKey) is System.Windows.Media.Brush brush)
             ConnectionDot.Foreground = brush;
     }
 

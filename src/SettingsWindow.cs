@@ -206,7 +206,7 @@ public partial class SettingsWindow
         var path = uri.IsFile ? uri.LocalPath : uri.AbsolutePath;
         var extension = Path.GetExtension(path).ToLowerInvariant();
 
-        var imageStream = extension is ".jpg" or ".jpeg" or ".png" or ".webp";
+        var isImage = extension is ".jpg" or ".jpeg" or ".png" or ".webp";
 
         var finiteVideo = extension is ".mp4" or ".mkv" or ".mov" or ".avi" or ".m4v" or ".webm" or ".m2ts" or ".ts";
         // HLS is also detected when ".m3u8" appears anywhere in the raw text, such as in a query
@@ -230,7 +230,7 @@ public partial class SettingsWindow
         // http(s) URL becomes "Stream HTTP".
         var type = uri.IsFile
             ? "Archivo local"
-            : imageStream
+            : isImage
                 ? "IMAGE/JPEG"
                 : hls
                     ? "HLS"
@@ -262,7 +262,7 @@ public partial class SettingsWindow
             LowLatency = rtsp,
             LoopIfFinite = uri.IsFile || finiteVideo,
             NetworkCachingMsOverride = rtsp ? 700 : hls ? 1800 : 1200,
-            RefreshSeconds = imageStream ? 30 : 60
+            RefreshSeconds = isImage ? 30 : 60
         };
 
         return true;

@@ -36,7 +36,7 @@ public partial class SettingsWindow : Window
     private string LF(string sourceFormat, params object[] args) =>
         string.Format(CultureInfo.CurrentCulture, L(sourceFormat), args);
     private readonly SettingsService _settingsService = new();
-    private readonly List<PublicCameraEntry> _catalogAll = PublicCameraCatalogService.GetCatalog().Select(x => x).ToList();
+    private readonly List<PublicCameraEntry> _catalogAll = PublicCameraCatalogService.GetCatalog().ToList();
     private bool _updatingCatalogUi = true;
     private string _ambientFilter = "";
     private readonly ProcessResourceSampler _resourceSampler = new();

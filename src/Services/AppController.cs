@@ -888,14 +888,12 @@ public sealed class AppController : IDisposable
 
     private int FindManualNextIndex(int current, bool forward)
     {
-        var indices = ManualEligibleIndices();
-        return StepThrough(indices, current, forward);
+        return StepThrough(ManualEligibleIndices(), current, forward);
     }
 
     private int FindNextIndex(int current, bool forward, bool ignoreCooldown)
     {
-        var indices = OrderedEligibleIndices(ignoreCooldown);
-        return StepThrough(indices, current, forward);
+        return StepThrough(OrderedEligibleIndices(ignoreCooldown), current, forward);
     }
 
     private static int StepThrough(List<int> indices, int current, bool forward)

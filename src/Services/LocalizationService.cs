@@ -258,10 +258,10 @@ public static class LocalizationService
             return prefix + url;
         }
 
-        const string lagPrefix = "Inicio en ";
-        if (source.StartsWith(lagPrefix, StringComparison.Ordinal))
+        const string startupDelayPrefix = "Inicio en ";
+        if (source.StartsWith(startupDelayPrefix, StringComparison.Ordinal))
         {
-            var value = source[lagPrefix.Length..];
+            var value = source[startupDelayPrefix.Length..];
             return language switch
             {
                 AppLanguage.English => "Starts in " + value,
@@ -283,11 +283,11 @@ public static class LocalizationService
             .Replace(" · sin contraseña", " · " + map.GetValueOrDefault("sin contraseña", "sin contraseña"), StringComparison.Ordinal);
         if (!string.Equals(authTranslated, source, StringComparison.Ordinal)) return authTranslated;
 
-        const string wsPrefix = " · actualiza cada ";
-        var wsIndex = source.IndexOf(wsPrefix, StringComparison.Ordinal);
-        if (wsIndex >= 0)
+        const string refreshPrefix = " · actualiza cada ";
+        var refreshIndex = source.IndexOf(refreshPrefix, StringComparison.Ordinal);
+        if (refreshIndex >= 0)
         {
-            var secondsStart = wsIndex + wsPrefix.Length;
+            var secondsStart = refreshIndex + refreshPrefix.Length;
             // The number ends at the first 's' after the marker. For example, "A · actualiza cada
             // 30s · x" takes "30" and keeps " · x".
             var secondsEnd = source.IndexOf('s', secondsStart);
@@ -295,7 +295,7 @@ public static class LocalizationService
             {
                 var seconds = source[secondsStart..secondsEnd];
                 var localized = string.Format(CultureInfo.CurrentCulture, T(language, "actualiza cada {0}s"), seconds);
-                return source[..wsIndex] + " · " + localized + source[(secondsEnd + 1)..];
+                return source[..refreshIndex] + " · " + localized + source[(secondsEnd + 1)..];
             }
         }
 

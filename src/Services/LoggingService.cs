@@ -34,9 +34,9 @@ public static class LoggingService
             lock (Sync)
             {
                 Directory.CreateDirectory(DirectoryPath);
-                // Both rotations run before every append, inside the lock, so no other writer can
+                // Cleanup and rotation run before every append, inside the lock, so no other writer can
                 // touch the files while they are renamed.
-                RotateOldLogs();
+                DeleteExpiredLogs();
                 RotateBySizeIfNeeded();
                 File.AppendAllText(CurrentLogPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {message}{Environment.NewLine}", Encoding.UTF8);
             }
@@ -70,7 +70,7 @@ public static class LoggingService
         catch { }
     }
 
-    private static void RotateOldLogs()
+    private static void DeleteExpiredLogs()
     {
         try
         {

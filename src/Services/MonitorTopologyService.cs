@@ -30,7 +30,6 @@ public static class MonitorTopologyService
     /// </summary>
     public static string GetTopologySignature()
     {
-        var monitors = GetMonitors();
-        return string.Join("|", monitors.Select(s => $"{s.DeviceName}:{s.Bounds.Left},{s.Bounds.Top},{s.Bounds.Width},{s.Bounds.Height}:{s.Primary}"));
+        return string.Join("|", GetMonitors().Select(m => $"{m.DeviceName}:{m.Bounds.Left},{m.Bounds.Top},{m.Bounds.Width},{m.Bounds.Height}:{m.Primary}"));
     }
 }

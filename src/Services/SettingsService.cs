@@ -536,8 +536,7 @@ public sealed class SettingsService
             var parts = uri.UserInfo.Split(':', 2);
             var username = Uri.UnescapeDataString(parts[0]);
             var secret = parts.Length > 1 ? Uri.UnescapeDataString(parts[1]) : "";
-            var cleanUri = new UriBuilder(uri) { UserName = "", Password = "" }.Uri.ToString();
-            stream.Url = cleanUri;
+            stream.Url = new UriBuilder(uri) { UserName = "", Password = "" }.Uri.ToString();
             stream.AuthenticationMode = StreamAuthenticationMode.UserPassword;
             stream.Username = username;
             // An empty secret leaves any existing ProtectedPassword untouched.
@@ -550,8 +549,8 @@ public sealed class SettingsService
     private static void NormalizeStream(StreamSource stream)
     {
         stream.Id = stream.Id?.Trim() ?? ""; stream.Name = string.IsNullOrWhiteSpace(stream.Name) ? "Stream" : stream.Name.Trim(); stream.Url = stream.Url?.Trim() ?? "";
-        // This must come after the URL is trimmed and before line 483. It sets AuthenticationMode
-        // to UserPassword, so the extracted username is not wiped there. For example,
+        // This must come after the URL is trimmed and before the AuthenticationMode check below.
+        // It sets AuthenticationMode to UserPassword, so the extracted username is not wiped there. For example,
         // "user:p%40ss" gives Username "user" and the secret "p@ss".
         ExtractEmbeddedCredentials(stream);
         stream.Group = string.IsNullOrWhiteSpace(stream.Group) ? "General" : stream.Group.Trim(); stream.Collection = stream.Collection?.Trim() ?? "";
